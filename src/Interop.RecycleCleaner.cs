@@ -1,8 +1,10 @@
 namespace RecycleCleaner
 {
     using System;
+    using System.Collections.Generic;
     using System.Runtime.CompilerServices;
     using System.Runtime.InteropServices;
+    using System.Runtime.InteropServices.ComTypes;
 
     /// <summary>
     /// The coclass a caller creates. Its methods pass straight to the native component through the
@@ -40,6 +42,14 @@ namespace RecycleCleaner
         public virtual extern void CleaningStart();
         [MethodImpl(MethodImplOptions.InternalCall), DispId(4)]
         public virtual extern void CleaningAbort();
+    }
+
+    /// <summary>
+    /// The interface callers create with new; CoClass makes that create CRecycleCleanerClass.
+    /// </summary>
+    [ComImport, Guid("345987BB-61F5-4E94-92DE-B6E2A9A7617B"), CoClass(typeof(CRecycleCleanerClass))]
+    public interface CRecycleCleaner : IRecycleCleaner, _IRecycleCleanerEvents_Event
+    {
     }
 
     /// <summary>
@@ -84,6 +94,118 @@ namespace RecycleCleaner
         void OnCleaningStart();
         [DispId(70), MethodImpl(MethodImplOptions.InternalCall)]
         void OnCleaningFinish([In] bool Abort);
+    }
+
+    /// <summary>
+    /// The managed events of _IRecycleCleanerEvents; the runtime binds them through the provider
+    /// named in ComEventInterface.
+    /// </summary>
+    [ComEventInterface(typeof(_IRecycleCleanerEvents), typeof(_IRecycleCleanerEvents_EventProvider)), TypeLibType(TypeLibTypeFlags.FHidden), ComVisible(false)]
+    public interface _IRecycleCleanerEvents_Event
+    {
+        event _IRecycleCleanerEvents_OnErrorEventHandler OnError;
+        event _IRecycleCleanerEvents_OnProgressEventHandler OnProgress;
+        event _IRecycleCleanerEvents_OnItemChangedEventHandler OnItemChanged;
+        event _IRecycleCleanerEvents_OnScaningStartEventHandler OnScaningStart;
+        event _IRecycleCleanerEvents_OnScaningFinishEventHandler OnScaningFinish;
+        event _IRecycleCleanerEvents_OnCleaningStartEventHandler OnCleaningStart;
+        event _IRecycleCleanerEvents_OnCleaningFinishEventHandler OnCleaningFinish;
+    }
+
+    /// <summary>
+    /// Advises one sink helper on the component's connection point for each handler added, and
+    /// unadvises it when that handler is removed or the provider is disposed.
+    /// </summary>
+    internal sealed class _IRecycleCleanerEvents_EventProvider : _IRecycleCleanerEvents_Event, IDisposable
+    {
+        // Fields
+        private IConnectionPointContainer m_ConnectionPointContainer;
+        private IConnectionPoint m_ConnectionPoint;
+        private List<_IRecycleCleanerEvents_SinkHelper> m_aEventSinkHelpers = new List<_IRecycleCleanerEvents_SinkHelper>();
+
+        // Methods
+        public _IRecycleCleanerEvents_EventProvider(object pointContainer)
+        {
+            this.m_ConnectionPointContainer = (IConnectionPointContainer)pointContainer;
+        }
+
+        public event _IRecycleCleanerEvents_OnErrorEventHandler OnError
+        {
+            add { this.Advise(new _IRecycleCleanerEvents_SinkHelper { m_OnErrorDelegate = value }); }
+            remove { this.Unadvise(sink => sink.m_OnErrorDelegate == value); }
+        }
+
+        public event _IRecycleCleanerEvents_OnProgressEventHandler OnProgress
+        {
+            add { this.Advise(new _IRecycleCleanerEvents_SinkHelper { m_OnProgressDelegate = value }); }
+            remove { this.Unadvise(sink => sink.m_OnProgressDelegate == value); }
+        }
+
+        public event _IRecycleCleanerEvents_OnItemChangedEventHandler OnItemChanged
+        {
+            add { this.Advise(new _IRecycleCleanerEvents_SinkHelper { m_OnItemChangedDelegate = value }); }
+            remove { this.Unadvise(sink => sink.m_OnItemChangedDelegate == value); }
+        }
+
+        public event _IRecycleCleanerEvents_OnScaningStartEventHandler OnScaningStart
+        {
+            add { this.Advise(new _IRecycleCleanerEvents_SinkHelper { m_OnScaningStartDelegate = value }); }
+            remove { this.Unadvise(sink => sink.m_OnScaningStartDelegate == value); }
+        }
+
+        public event _IRecycleCleanerEvents_OnScaningFinishEventHandler OnScaningFinish
+        {
+            add { this.Advise(new _IRecycleCleanerEvents_SinkHelper { m_OnScaningFinishDelegate = value }); }
+            remove { this.Unadvise(sink => sink.m_OnScaningFinishDelegate == value); }
+        }
+
+        public event _IRecycleCleanerEvents_OnCleaningStartEventHandler OnCleaningStart
+        {
+            add { this.Advise(new _IRecycleCleanerEvents_SinkHelper { m_OnCleaningStartDelegate = value }); }
+            remove { this.Unadvise(sink => sink.m_OnCleaningStartDelegate == value); }
+        }
+
+        public event _IRecycleCleanerEvents_OnCleaningFinishEventHandler OnCleaningFinish
+        {
+            add { this.Advise(new _IRecycleCleanerEvents_SinkHelper { m_OnCleaningFinishDelegate = value }); }
+            remove { this.Unadvise(sink => sink.m_OnCleaningFinishDelegate == value); }
+        }
+
+        private void Advise(_IRecycleCleanerEvents_SinkHelper sink)
+        {
+            lock (this.m_aEventSinkHelpers)
+            {
+                if (this.m_ConnectionPoint == null)
+                {
+                    Guid riid = typeof(_IRecycleCleanerEvents).GUID;
+                    this.m_ConnectionPointContainer.FindConnectionPoint(ref riid, out this.m_ConnectionPoint);
+                }
+                this.m_ConnectionPoint.Advise(sink, out sink.m_dwCookie);
+                this.m_aEventSinkHelpers.Add(sink);
+            }
+        }
+
+        private void Unadvise(Predicate<_IRecycleCleanerEvents_SinkHelper> match)
+        {
+            lock (this.m_aEventSinkHelpers)
+            {
+                _IRecycleCleanerEvents_SinkHelper sink = this.m_aEventSinkHelpers.Find(match);
+                if (sink != null)
+                {
+                    this.m_ConnectionPoint.Unadvise(sink.m_dwCookie);
+                    this.m_aEventSinkHelpers.Remove(sink);
+                }
+            }
+        }
+
+        public void Dispose()
+        {
+            lock (this.m_aEventSinkHelpers)
+            {
+                this.m_aEventSinkHelpers.ForEach(sink => this.m_ConnectionPoint.Unadvise(sink.m_dwCookie));
+                this.m_aEventSinkHelpers.Clear();
+            }
+        }
     }
 
     /// <summary>
