@@ -45,7 +45,7 @@ namespace RecycleCleaner
     }
 
     /// <summary>
-    /// The interface callers create with new; CoClass makes that create CRecycleCleanerClass.
+    /// What callers create with new: a CRecycleCleanerClass.
     /// </summary>
     [ComImport, Guid("345987BB-61F5-4E94-92DE-B6E2A9A7617B"), CoClass(typeof(CRecycleCleanerClass))]
     public interface CRecycleCleaner : IRecycleCleaner, _IRecycleCleanerEvents_Event
@@ -97,8 +97,7 @@ namespace RecycleCleaner
     }
 
     /// <summary>
-    /// The managed events of _IRecycleCleanerEvents; the runtime binds them through the provider
-    /// named in ComEventInterface.
+    /// The events of _IRecycleCleanerEvents, bound through the provider in ComEventInterface.
     /// </summary>
     [ComEventInterface(typeof(_IRecycleCleanerEvents), typeof(_IRecycleCleanerEvents_EventProvider)), TypeLibType(TypeLibTypeFlags.FHidden), ComVisible(false)]
     public interface _IRecycleCleanerEvents_Event
@@ -113,8 +112,7 @@ namespace RecycleCleaner
     }
 
     /// <summary>
-    /// Advises one sink helper on the component's connection point for each handler added, and
-    /// unadvises it when that handler is removed or the provider is disposed.
+    /// Advises a sink helper on the component's connection point for each handler added.
     /// </summary>
     internal sealed class _IRecycleCleanerEvents_EventProvider : _IRecycleCleanerEvents_Event, IDisposable
     {
@@ -200,10 +198,9 @@ namespace RecycleCleaner
 
         public void Dispose()
         {
-            lock (this.m_aEventSinkHelpers)
+            while (this.m_aEventSinkHelpers.Count > 0)
             {
-                this.m_aEventSinkHelpers.ForEach(sink => this.m_ConnectionPoint.Unadvise(sink.m_dwCookie));
-                this.m_aEventSinkHelpers.Clear();
+                this.Unadvise(sink => true);
             }
         }
     }
